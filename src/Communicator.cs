@@ -7,7 +7,7 @@ namespace SolvoVex.Bridge
     using System.IO;
     public class Communicator
     {
-        const string host = "https://api.chart-signals.example";
+        static readonly string host = Environment.GetEnvironmentVariable("SOLVOVEX_HOST") ?? "https://api.chart-signals.example";
 
         public static void LearnPattern(IntPtr dataPtr, int len)
         {
