@@ -4,6 +4,8 @@ namespace SolvoVex.Bridge
     using System.Runtime.InteropServices;
     using System.Net;
     using System.Text;
+    using System.Text.Encodings.Web;
+    using System.Text.Json;
     using System.IO;
     public class Communicator
     {
@@ -42,9 +44,8 @@ namespace SolvoVex.Bridge
             }
             catch (Exception ex)
             {
-                // Only the message's double quotes are escaped, so the caller can still read
-                // Success false from this JSON-shaped text.
-                DecisionStorage.LastJsonDecision = "{\"Success\":false,\"Message\":\"" + ex.Message.Replace("\"", "\\\"") + "\"}";
+                // The message is JSON-escaped, so the caller can parse Success false and the message.
+                DecisionStorage.LastJsonDecision = "{\"Success\":false,\"Message\":\"" + JsonEncodedText.Encode(ex.Message, JavaScriptEncoder.UnsafeRelaxedJsonEscaping) + "\"}";
                 LogToFile("GetDecision Exception", ex.ToString());
             }
         }
