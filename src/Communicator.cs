@@ -37,10 +37,9 @@ namespace SolvoVex.Bridge
                 byte[] raw = new byte[len];
                 Marshal.Copy(dataPtr, raw, 0, len);
                 string s = Encoding.UTF8.GetString(raw).TrimEnd('\0');
-                var result = GetTradeDecision(s);
                 // A null here comes from the string overload having already logged a failed
                 // request; GetLastDecision then returns 0 bytes until the next decision.
-                DecisionStorage.LastJsonDecision = result;
+                DecisionStorage.LastJsonDecision = GetTradeDecision(s);
             }
             catch (Exception ex)
             {
@@ -116,8 +115,7 @@ namespace SolvoVex.Bridge
                     client.Headers.Add("Content-Type", "application/json");
                     string url = String.Format("{0}/api/trade/decision", host);
                     // The response body is returned as-is, without checking that it is JSON.
-                    string decision = client.UploadString(url, input);
-                    return decision;
+                    return client.UploadString(url, input);
                 }
             }
             catch (Exception ex)
